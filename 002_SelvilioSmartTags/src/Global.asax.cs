@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Web;
 using System.Web.SessionState;
-using STAttainLogger;
 using System.IO;
 
 namespace Selvilio.SmartTags
@@ -31,7 +30,7 @@ namespace Selvilio.SmartTags
                 // The logger is pointed at WSLog.log in the application root before the first
                 // message, so the start entry goes to that file.
                 STLogger.SetLoggerMode(
-                    LoggerMode.ToFile,
+                    LoggerMode.LogFile,
                     Path.Combine(
                     Context.Request.PhysicalApplicationPath,
                     "WSLog.log"));

@@ -8,7 +8,7 @@ namespace Selvilio.SmartTags
 	/// <summary>
 	/// Summary description for WebService.
 	/// </summary>
-	[WebService(Namespace="www.vendor.example/SmartTags")]
+	[WebService(Namespace="www.selvilio.com/SmartTags")]
 	public class WebService : System.Web.Services.WebService
 	{
         private Dispatcher m_Dispatcher = null;

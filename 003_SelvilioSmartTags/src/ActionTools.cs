@@ -95,7 +95,8 @@ namespace Selvilio.SmartTags
                     String path = ass.CodeBase;
                     if (path.IndexOf("file:///") == 0)
                     {
-                        path = path.Remove(0, 8);
+                        // "file:///C:/x" keeps "C:/x"; a Unix "file:///home/x" keeps its leading "/"
+                        path = path.Remove(0, Path.DirectorySeparatorChar == '/' ? 7 : 8);
                         int i = path.LastIndexOf("/");
                         if (i != -1) sReturn = path.Remove(i, path.Length - i);
                     }
@@ -504,20 +505,20 @@ namespace Selvilio.SmartTags
                     {
                         switch ((LoggerMode)iTraceMode)
                         {
-                            case LoggerMode.LogNothing:
-                                STLogger.SetLoggerMode(LoggerMode.LogNothing, sTraceFIle);
+                            case LoggerMode.None:
+                                STLogger.SetLoggerMode(LoggerMode.None, sTraceFIle);
                                 break;
-                            case LoggerMode.LogMessageBox:
-                                STLogger.SetLoggerMode(LoggerMode.LogMessageBox, sTraceFIle);
+                            case LoggerMode.DebugWindow:
+                                STLogger.SetLoggerMode(LoggerMode.DebugWindow, sTraceFIle);
                                 break;
-                            case LoggerMode.LogFileFolder:
+                            case LoggerMode.LogFile:
                                 // Only the file mode places the trace file inside the data folder;
                                 // the other modes receive the NAME value as given, which is null
                                 // when the attribute is absent.
-                                STLogger.SetLoggerMode(LoggerMode.LogFileFolder, m_sLocalApplicationDataPath + "\\" + sTraceFIle);
+                                STLogger.SetLoggerMode(LoggerMode.LogFile, m_sLocalApplicationDataPath + "\\" + sTraceFIle);
                                 break;
-                            case LoggerMode.LogEventLog:
-                                STLogger.SetLoggerMode(LoggerMode.LogEventLog, sTraceFIle);
+                            case LoggerMode.EventLog:
+                                STLogger.SetLoggerMode(LoggerMode.EventLog, sTraceFIle);
                                 break;
                             default:
                                 break;

@@ -60,9 +60,9 @@ namespace Selvilio.SmartTags {
 
             string sReturn = sDSGuid;
             try {
-                // Keeps only the text after the last backslash. For example, "dir\abc.xml" becomes
-                // "abc.xml". A name without a backslash is returned unchanged.
-                int i = sDSGuid.LastIndexOf("\\");
+                // Keeps only the text after the last backslash or slash. For example, "dir\abc.xml"
+                // or "/dir/abc.xml" becomes "abc.xml". A name without either is returned unchanged.
+                int i = sDSGuid.LastIndexOfAny(new char[] {'\\', '/'});
                 if (i != -1)
                     sReturn = sDSGuid.Remove(0, i+1);
             }
