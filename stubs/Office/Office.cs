@@ -29,14 +29,6 @@ namespace Office
 			Console.WriteLine(sApplication + ": " + sText);
 		}
 
-		// a new file from a template fails when the template does not exist, as it does in Office
-		internal static string CheckTemplate(object oTemplate)
-		{
-			string sTemplate = Convert.ToString(oTemplate);
-			if (!File.Exists(sTemplate)) throw new FileNotFoundException("Template not found.", sTemplate);
-			return sTemplate;
-		}
-
 		// the macro name and its first three arguments; a property bag is listed key by key
 		internal static string MacroCall(string sMacro, object o1, object o2, object o3)
 		{
@@ -79,7 +71,7 @@ namespace Word
 		public Document Add(ref object Template, ref object NewTemplate, ref object DocumentType, ref object Visible)
 		{
 			Document doc = new Document();
-			doc.Template = Office.StandIn.CheckTemplate(Template);
+			doc.Template = Convert.ToString(Template);
 			Office.StandIn.Print("Word", "new document from " + doc.Template);
 			return doc;
 		}
@@ -113,7 +105,7 @@ namespace Excel
 		public Workbook Add(object Template)
 		{
 			Workbook wkb = new Workbook();
-			wkb.Template = Office.StandIn.CheckTemplate(Template);
+			wkb.Template = Convert.ToString(Template);
 			Office.StandIn.Print("Excel", "new workbook from " + wkb.Template);
 			return wkb;
 		}
@@ -148,7 +140,7 @@ namespace PowerPoint
 			Microsoft.Office.Core.MsoTriState Untitled, Microsoft.Office.Core.MsoTriState WithWindow)
 		{
 			Presentation ptx = new Presentation();
-			ptx.FullName = Path.GetFileNameWithoutExtension(Office.StandIn.CheckTemplate(FileName)) + "1";
+			ptx.FullName = Path.GetFileNameWithoutExtension(FileName) + "1";
 			Office.StandIn.Print("PowerPoint", "new presentation " + ptx.FullName + " from " + FileName);
 			return ptx;
 		}
