@@ -14,6 +14,10 @@ namespace SelvilioSmartTags.Tests
 		{
 			Site = Path.Combine(TestSupport.NewFolder(), "site");
 			TestSupport.CopyFolder(Path.Combine(TestSupport.Out, "site"), Site);
+			// one more verb, whose address HTTPURL must refuse
+			string sProfile = Path.Combine(Site, "Profiles", "default.xml");
+			File.WriteAllText(sProfile, File.ReadAllText(sProfile).Replace("</ACTIONS>",
+				"<VERBID IDNUMBER=\"6\" MENUCAPTION=\"File\" INVOKE=\"HTTPURL\" INVOKEVALUE=\"file:///tmp/{TERM}\" /></ACTIONS>"));
 			string sOut = Service("start");
 			if (!sOut.Contains("Service started")) throw new Exception("The service did not start: " + sOut);
 		}
@@ -115,6 +119,20 @@ namespace SelvilioSmartTags.Tests
 
 			Assert.Contains("Excel: Run ThisWorkbook.SmartTagInitialize({STID=1", Host("Fabrikam 3 Outlook"));
 			Assert.Contains("PowerPoint: Run Meeting1!SmartTagInitialize({STID=1", Host("Fabrikam 4 Outlook"));
+		}
+
+		[Fact]
+		public void HTTPURLStartsOnlyAnHttpAddressAndNotWhereExcluded()
+		{
+			Host("Fabrikam 1 \"Microsoft Internet Explorer\"");
+			Assert.DoesNotContain("HTTPURL.Action", File.ReadAllText(Data("STAttain.log")));
+
+			// the address reaches Process.Start, which Mono here cannot hand to xdg-open
+			Host("\"Smith & Sons\" 1 Outlook");
+			Assert.Contains("at HTTPURL.Action.InvokeAction", File.ReadAllText(Data("STAttain.log")));
+
+			Host("Fabrikam 6 Outlook");
+			Assert.Contains("Invalid web address: file:///tmp/Fabrikam", File.ReadAllText(Data("STAttain.log")));
 		}
 
 		[Fact]
