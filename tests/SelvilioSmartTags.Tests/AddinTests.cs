@@ -14,10 +14,11 @@ namespace SelvilioSmartTags.Tests
 		{
 			Site = Path.Combine(TestSupport.NewFolder(), "site");
 			TestSupport.CopyFolder(Path.Combine(TestSupport.Out, "site"), Site);
-			// one more verb, whose address HTTPURL must refuse
+			// two more verbs: one whose address HTTPURL must refuse, one without INVOKE
 			string sProfile = Path.Combine(Site, "Profiles", "default.xml");
-			File.WriteAllText(sProfile, File.ReadAllText(sProfile).Replace("</ACTIONS>",
-				"<VERBID IDNUMBER=\"6\" MENUCAPTION=\"File\" INVOKE=\"HTTPURL\" INVOKEVALUE=\"file:///tmp/{TERM}\" /></ACTIONS>"));
+			File.WriteAllText(sProfile, new System.Text.RegularExpressions.Regex("</ACTIONS>").Replace(File.ReadAllText(sProfile),
+				"<VERBID IDNUMBER=\"6\" MENUCAPTION=\"File\" INVOKE=\"HTTPURL\" INVOKEVALUE=\"file:///tmp/{TERM}\" />" +
+				"<VERBID IDNUMBER=\"7\" MENUCAPTION=\"Broken\" INVOKEVALUE=\"x\" /></ACTIONS>", 1));
 			string sOut = Service("start");
 			if (!sOut.Contains("Service started")) throw new Exception("The service did not start: " + sOut);
 		}
@@ -141,6 +142,8 @@ namespace SelvilioSmartTags.Tests
 			Assert.DoesNotContain("Excel:", Host("Fabrikam 3 Excel.Application.11"));
 			Assert.DoesNotContain("PowerPoint:", Host("Fabrikam 4 Word.Application.11"));
 			Assert.DoesNotContain(": Run", Host("Fabrikam 9 Outlook"));
+			Host("Fabrikam 7 Outlook");
+			Assert.Contains("The verb has no INVOKE.", File.ReadAllText(Data("STAttain.log")));
 		}
 	}
 }
