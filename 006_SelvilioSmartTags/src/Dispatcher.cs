@@ -66,7 +66,7 @@ namespace Selvilio.SmartTags
 				enumerator.Reset();
 				while (enumerator.MoveNext()) 
 				{
-					if (enumerator.Value.ToString() == e.FullPath.ToString().ToLower())
+					if (enumerator.Value.ToString() == e.FullPath.ToString())
 					{
 						m_hasDataSetTable.Remove(enumerator.Key);
 						break;
@@ -90,7 +90,7 @@ namespace Selvilio.SmartTags
 				{					
 					Profile prof = (Profile) enumerator.Value;
 					// Profile file names are kept with their original case, so this comparison is
-					// case-sensitive, unlike the dataset removal.
+					// case-sensitive, as is the dataset removal.
 					if (prof.FileName == e.FullPath)
 					{
 						m_hasProfileTable.Remove(enumerator.Key);
@@ -124,9 +124,9 @@ namespace Selvilio.SmartTags
 						m_GarbageCollector.Add((string)m_hasDataSetTable[strDatasetName]);
 						m_hasDataSetTable.Remove(strDatasetName);
 					}
-					// Keys are lower-cased dataset names and values lower-cased full paths;
-					// GetDataSetFileName and RemoveDataSet rely on both.
-					m_hasDataSetTable.Add(strDatasetName, e.FullPath.ToLower());
+					// Keys are lower-cased dataset names and values full paths as the file system
+					// gives them; GetDataSetFileName and RemoveDataSet rely on both.
+					m_hasDataSetTable.Add(strDatasetName, e.FullPath);
 				}
 			}
 			catch(System.Exception err)

@@ -59,9 +59,14 @@ namespace SelvilioSmartTags.Tests
 			Dispatcher d = new Dispatcher(m_sSite);
 			string sOldGuid = Guid(Profile(d));
 
-			File.WriteAllText(Path.Combine(m_sSite, "DataSets", "partners.xml"),
+			// the data set keeps its file name's case; a replaced data set file is queued
+			File.WriteAllText(Path.Combine(m_sSite, "DataSets", "Partners.xml"),
 				"<ROOT DATASETNAME=\"Partners\"><ROW><ID>1</ID><TERM>Acme</TERM></ROW></ROOT>");
 			Assert.True(WaitFor(() => d.GetDataSetFileName("partners") != null, 10));
+			Assert.Equal("Partners.xml", Path.GetFileName(d.GetDataSetFileName("partners")));
+			File.WriteAllText(Path.Combine(m_sSite, "DataSets", "customers2.xml"),
+				"<ROOT DATASETNAME=\"Customers\"><ROW><ID>1</ID><TERM>C0001</TERM></ROW></ROOT>");
+			Assert.True(WaitFor(() => d.GetDataSetFileName("customers").EndsWith("customers2.xml"), 10));
 
 			// a profile without NAME is the DEFAULT one and replaces it with a new GUID
 			File.WriteAllText(Path.Combine(m_sSite, "Profiles", "second.xml"), "<PROFILE><NAME>Second</NAME></PROFILE>");
@@ -69,9 +74,10 @@ namespace SelvilioSmartTags.Tests
 			Assert.NotEqual(sOldGuid, Guid(Profile(d)));
 			Assert.False(d.GUIDExists(sOldGuid));
 
-			// the replaced profile file is queued and the garbage collector timer deletes it
+			// the replaced files are queued and the garbage collector timer deletes them
 			Assert.Contains("default.xml", d.GetCacheStatus().OuterXml.Split(new string[] { "GarbageCollectorItems" }, StringSplitOptions.None)[1]);
 			Assert.True(WaitFor(() => !File.Exists(Path.Combine(m_sSite, "Profiles", "default.xml")), 20));
+			Assert.True(WaitFor(() => !File.Exists(Path.Combine(m_sSite, "DataSets", "customers.xml")), 5));
 		}
 	}
 }
