@@ -195,6 +195,7 @@ namespace Selvilio.SmartTags
                 if (ts.ShowDialog() == DialogResult.OK)
                 {
                     XmlNode xmlNodeSelection = xmlNodeList.Item(ts.SelectedTermIndex);
+                    ts.Dispose();
                     Properties.Write("STID",xmlNodeSelection.Attributes["ID"].Value);
                     // Replaces the XML property with the cached row data for the chosen ID, looked
                     // up by the row's TYPE number and the number of the namespace the verb belongs
@@ -204,6 +205,7 @@ namespace Selvilio.SmartTags
                 else
                 {
                     //No term was selected so there is no need to continue
+                    ts.Dispose();
                     return;
                 }
             }
@@ -220,11 +222,11 @@ namespace Selvilio.SmartTags
                     // matches.
                     i = sType.Namespace.ToLower().LastIndexOf(Assembly.ToLower());
 
-                    if ( i != -1 && i + Assembly.Length == sType.Namespace.Length)
+                    if ( i != -1 && i + Assembly.Length == sType.Namespace.Length && typeof(ISTAttain).IsAssignableFrom(sType))
                     {
-                        // Every type that passes the test is created and invoked, not only the
-                        // first; as yields null for a type that does not implement ISTAttain, and
-                        // any exception ends the loop in the catch below.
+                        // Every type that passes the test and implements ISTAttain is created and
+                        // invoked, not only the first; other types of the namespace, such as
+                        // helpers, are skipped. Any exception ends the loop in the catch below.
                         object oAction = System.Activator.CreateInstance(sType);
                         ISTAttain Attain = oAction as ISTAttain;
                         string sVerbOuter = Profile.GetVerbOuterXML(VerbID);

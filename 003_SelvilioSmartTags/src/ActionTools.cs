@@ -160,7 +160,8 @@ namespace Selvilio.SmartTags
         /// <summary>
         /// Reads the cached WSDL node by node until the reader's qualified name is "soap:address",
         /// then caches and returns its location attribute, so the prefix must be exactly "soap". A
-        /// missing file or parse error returns "" without assigning the field.
+        /// missing file, a parse error or a file without that element returns "" without
+        /// assigning the field.
         /// </summary>
         static private string GetWebServicesURL
         {
@@ -168,14 +169,16 @@ namespace Selvilio.SmartTags
             {
                 try
                 {
-                    XmlTextReader xmlTextReader = new XmlTextReader(LocalWSDLFileFullPath);
+                    using (XmlTextReader xmlTextReader = new XmlTextReader(LocalWSDLFileFullPath))
+                    {
                     xmlTextReader.WhitespaceHandling = WhitespaceHandling.None;
                     while (xmlTextReader.Name != "soap:address")
                     {
-                        xmlTextReader.Read();
+                        if (!xmlTextReader.Read()) return "";
                     }
                     m_sWebServicesURL = xmlTextReader.GetAttribute("location");
                     return m_sWebServicesURL;
+                    }
                 }
                 catch (Exception Exc)
                 {
@@ -342,6 +345,7 @@ namespace Selvilio.SmartTags
                     try
                     {
                         objWS = new WebService(GetWebServicesURL);
+                        objWS.Credentials = System.Net.CredentialCache.DefaultCredentials;
                         return objWS;
                     }
                     catch (Exception Exc)
@@ -734,8 +738,8 @@ namespace Selvilio.SmartTags
                     //If the profile is not downloaded and does not exist then download it
                     int iDataRegCacheIndexToUsed = -1;
                     // Finds the entry named "PROFILE", whose Key is the GUID of the last saved
-                    // profile. The entry is taken out of the cache and put back only after a
-                    // successful download below.
+                    // profile. The entry stays in the cache; a successful download below gives it
+                    // the new GUID, or adds it when there was none.
                     for (int i = 0; i < DataCache.Count; i++)
                     {                        
                         DataLogItem dl = (DataLogItem)DataCache[i];
@@ -756,15 +760,14 @@ namespace Selvilio.SmartTags
                     {
                         DataRegCache = (DataLogItem)DataCache[iDataRegCacheIndexToUsed];
                         sGUID_aux = DataRegCache.Key;
-                        DataCache.RemoveAt(iDataRegCacheIndexToUsed);
                     }
 
                     if (bProfileUpdate || !File.Exists(m_sProfileFullPath))
                     {
-                        // The flag is reused for the service's answer: a download happens only
-                        // when GUIDExists returns false for the cached GUID, which is "" when none
-                        // was cached.
-                        bProfileUpdate = objWS.GUIDExists(sGUID_aux);
+                        // The flag is reused for the service's answer: a download happens when
+                        // the profile file is missing or GUIDExists returns false for the cached
+                        // GUID, which is "" when none was cached.
+                        bProfileUpdate = File.Exists(m_sProfileFullPath) && objWS.GUIDExists(sGUID_aux);
                         if (!bProfileUpdate)
                         {
                             try
@@ -774,10 +777,10 @@ namespace Selvilio.SmartTags
                                 xmlProfile.LoadXml(objWS.GetProfile());
                                 // The new GUID comes from the downloaded profile's GUID attribute;
                                 // if that attribute is missing, the exception is traced and the
-                                // entry is not added back.
+                                // entry keeps its old GUID.
                                 DataRegCache.Key = xmlProfile.SelectSingleNode("/PROFILE/@GUID").Value;
                                 DataRegCache.Name = "PROFILE";
-                                DataCache.Add(DataRegCache);
+                                if (iDataRegCacheIndexToUsed == -1) DataCache.Add(DataRegCache);
                                 xmlProfile.Save(m_sProfileFullPath);
 
                                 //Update LastUpdated config value

@@ -197,8 +197,9 @@ namespace Selvilio.SmartTags {
                 return false;
             }
             
+            XmlTextReader reader = null;
             try{
-                XmlTextReader reader = new XmlTextReader(sXMLDSFileName);
+                reader = new XmlTextReader(sXMLDSFileName);
                 if (reader == null){
                     STLogger.LogMessage(STHandler.GetResourceString("Error025"));
                     return false;
@@ -224,6 +225,7 @@ namespace Selvilio.SmartTags {
                 reader.Close();
             }
             catch (Exception e) {
+                if (reader != null) reader.Close();
                 STLogger.LogMessage(STHandler.GetResourceString("Error026") + e.ToString());
                 return false;
             }

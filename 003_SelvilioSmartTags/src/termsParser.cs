@@ -143,7 +143,7 @@ namespace Selvilio.SmartTags
 		{
 			// remove temporary data strucure
 			// dispose members at class destruction
-			m_TempEntryDetailsArray.Clear();
+			if (m_TempEntryDetailsArray != null) m_TempEntryDetailsArray.Clear();
 		}
 
 		// Storing the parsed words from TempEntryDetailsArray array has finished

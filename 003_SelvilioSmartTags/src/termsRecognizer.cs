@@ -702,7 +702,7 @@ namespace Selvilio.SmartTags
 						}
 						else
 						{
-							// Chains this word does not continue are collected and removed after
+							// Chains this word does not continue or completes are collected and removed after
 							// the loop, because removing from a Hashtable while enumerating it
 							// throws.
 							alRemoveKeys.Clear();
@@ -737,6 +737,8 @@ namespace Selvilio.SmartTags
 										// ... then the term has been recognized
 										AddRecognizedTag(ref STags, edk.TypeNumber, edk.ID, edk.NamespaceNumber, ((TermData)dePotentialTerm.Value).StartPosition, 
 											((ParagraphWord)enWa.Current).StartPosition + csWord.Length - ((TermData)dePotentialTerm.Value).StartPosition);
+										// a completed chain is removed like a broken one
+										alRemoveKeys.Add(edk);
 									}
 									// ... else adjust position
 									else
@@ -756,8 +758,8 @@ namespace Selvilio.SmartTags
 							// remove unimportant nodes
 							foreach (object o in alRemoveKeys)
 							{
-								// A chain broken by a non-matching word is dropped and is never
-								// resumed later.
+								// A chain broken by a non-matching word or completed is dropped
+								// and is never resumed later.
 								htPotentialTerms.Remove(o);
 							}
 

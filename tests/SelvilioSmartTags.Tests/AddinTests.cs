@@ -18,7 +18,9 @@ namespace SelvilioSmartTags.Tests
 			string sProfile = Path.Combine(Site, "Profiles", "default.xml");
 			File.WriteAllText(sProfile, new System.Text.RegularExpressions.Regex("</ACTIONS>").Replace(File.ReadAllText(sProfile),
 				"<VERBID IDNUMBER=\"6\" MENUCAPTION=\"File\" INVOKE=\"HTTPURL\" INVOKEVALUE=\"file:///tmp/{TERM}\" />" +
-				"<VERBID IDNUMBER=\"7\" MENUCAPTION=\"Broken\" INVOKEVALUE=\"x\" /></ACTIONS>", 1));
+				"<VERBID IDNUMBER=\"7\" MENUCAPTION=\"Broken\" INVOKEVALUE=\"x\" />" +
+				"<VERBID IDNUMBER=\"8\" MENUCAPTION=\"Plug-in\" INVOKE=\"SelvilioSmartTags.Tests.Plugin\" INVOKEVALUE=\"x\" /></ACTIONS>", 1)
+				.Replace("</ASSEMBLIES>", "<ASSEMBLY INVOKE=\"SelvilioSmartTags.Tests.Plugin\" LOCATION=\"" + typeof(ServiceFixture).Assembly.Location + "\" /></ASSEMBLIES>"));
 			string sOut = Service("start");
 			if (!sOut.Contains("Service started")) throw new Exception("The service did not start: " + sOut);
 		}
@@ -101,6 +103,7 @@ namespace SelvilioSmartTags.Tests
 			File.WriteAllText(Data("Profile.xml"), System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(Data("Profile.xml")),
 				"LASTUPDATE=\"[^\"]*\"", "LASTUPDATE=\"20000101 00:00\""));
 			Assert.Contains("Tag urn:selvilio:smarttags#customer at 1 length 8", Host("Fabrikam"));
+			Assert.Contains("PROFILE", File.ReadAllText(Data("DataSetLog.bin")));
 			Assert.Equal(dtHash, File.GetLastWriteTimeUtc(Data("DataHash.bin")));
 
 			// an unreadable DataSetLog.bin gives an empty cache: the data set is loaded again
@@ -144,6 +147,28 @@ namespace SelvilioSmartTags.Tests
 			Assert.DoesNotContain(": Run", Host("Fabrikam 9 Outlook"));
 			Host("Fabrikam 7 Outlook");
 			Assert.Contains("The verb has no INVOKE.", File.ReadAllText(Data("STAttain.log")));
+		}
+
+		[Fact]
+		public void APlugInNamespaceMayHoldTypesThatAreNoActions()
+		{
+			Assert.Contains("Plug-in action invoked", Host("Fabrikam 8 Outlook"));
+		}
+	}
+}
+
+namespace SelvilioSmartTags.Tests.Plugin
+{
+	// a helper declared before the plug-in's action in the same namespace
+	public class Helper
+	{
+	}
+
+	public class Action : Selvilio.SmartTags.ISTAttain
+	{
+		public void InvokeAction(string sVerbDetails, string ApplicationName, ref object Target, ref SmartTagLib.ISmartTagProperties Properties, string strWSDLFullFilePath, string strWebServicesURL)
+		{
+			Console.WriteLine("Plug-in action invoked");
 		}
 	}
 }

@@ -17,6 +17,7 @@ namespace SelvilioSmartTags.Tests
 			tp.ParseTerm("&", "3", "Customers", "ns", "<ID>3</ID><TERM>&amp;</TERM>");
 			tp.ParseTerm("Miller", "4", "Customers", "ns", "<ID>4</ID><TERM>Miller</TERM>");
 			tp.ParseTerm("miller", "5", "Contacts", "ns", "<ID>5</ID><TERM>miller</TERM>");
+			tp.ParseTerm("Walla Walla", "6", "Customers", "ns", "<ID>6</ID><TERM>Walla Walla</TERM>");
 
 			TermsRecognizer tr = new TermsRecognizer(wh);
 			ArrayList tags = new ArrayList();
@@ -30,6 +31,11 @@ namespace SelvilioSmartTags.Tests
 			Assert.Equal(2, tr.GetDuplicateSTDetails(miller).Count);
 			Assert.Single(tr.GetDuplicateSTDetails((RecognizedTag)tags[1]));
 			Assert.Equal("North Wind Traders", wh.GetTermByRowDetails(((RecognizedTag)tags[1]).TypeNumber, "2", ((RecognizedTag)tags[1]).NamespaceNumber));
+
+			// a term whose second word repeats its first
+			tags = new ArrayList();
+			Assert.True(tr.RecognizeTerm("Walla Walla", ref tags));
+			Assert.Single(tags);
 		}
 
 		private static string Span(ArrayList tags, int i, string sText)
