@@ -119,12 +119,12 @@ namespace WSConfigCA
 				if(csProfileFrequency != null && csProfileFrequency.Length > 0 && nProfileFrequency > 0)
 				{
 					XmlNode profile = doc.SelectSingleNode("/" + "CONFIG" + "/" + "WEBSERVICESDEFINITION" + "/" + "PROFILE");
-					if(profile == null)
-						return;
-					
-					XmlAttribute newProfileAttrib = doc.CreateAttribute("UPDATEFREQUENCY");
-					newProfileAttrib.Value = nProfileFrequency.ToString();
-					profile.Attributes.SetNamedItem(newProfileAttrib);
+					if(profile != null)
+					{
+						XmlAttribute newProfileAttrib = doc.CreateAttribute("UPDATEFREQUENCY");
+						newProfileAttrib.Value = nProfileFrequency.ToString();
+						profile.Attributes.SetNamedItem(newProfileAttrib);
+					}
 				}
 				doc.Save(filename);
 			}

@@ -35,6 +35,11 @@ namespace SelvilioSmartTags.Tests
 			// a frequency that is not a number leaves its attribute out
 			Install("WSConfigCA.dll", sDir, sPath + " /ep2_path=http://b/ws.asmx?WSDL /updatefrequency=soon");
 			Assert.Contains("<WSDLENDPOINTS>", File.ReadAllText(sFile));
+
+			// a file without PROFILE still gets the endpoints
+			File.WriteAllText(sFile, "<CONFIG><WEBSERVICESDEFINITION><WSDLENDPOINTS /></WEBSERVICESDEFINITION></CONFIG>");
+			Install("WSConfigCA.dll", sDir, sPath + " /ep1_path=http://d/ws.asmx?WSDL /profileupdatefrequency=45");
+			Assert.Contains("<ENDPOINT>http://d/ws.asmx?WSDL</ENDPOINT>", File.ReadAllText(sFile));
 		}
 
 		[Fact]
