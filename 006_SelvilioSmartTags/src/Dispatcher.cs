@@ -300,7 +300,7 @@ namespace Selvilio.SmartTags
 			xmlWriter.WriteStartDocument(true);
 			xmlWriter.WriteStartElement("CacheStatus");
 
-			IDictionaryEnumerator enumerator = m_hasDataSetTable.GetEnumerator();
+			IDictionaryEnumerator enumerator = ((Hashtable)m_hasDataSetTable.Clone()).GetEnumerator();
 
 			enumerator.Reset();
 			while (enumerator.MoveNext()) 
@@ -315,7 +315,7 @@ namespace Selvilio.SmartTags
 				xmlWriter.WriteEndElement();
 			}		
 
-			enumerator = m_hasProfileTable.GetEnumerator();
+			enumerator = ((Hashtable)m_hasProfileTable.Clone()).GetEnumerator();
 			
 			enumerator.Reset();
 			while (enumerator.MoveNext()) 
@@ -389,7 +389,7 @@ namespace Selvilio.SmartTags
 				// Skips the scan when no profiles are loaded; the result is then false.
 				if (m_hasProfileTable.Count > 0)
 				{				
-					IDictionaryEnumerator enumerator = m_hasProfileTable.GetEnumerator();
+					IDictionaryEnumerator enumerator = ((Hashtable)m_hasProfileTable.Clone()).GetEnumerator();
 
 					enumerator.Reset();
 					while (enumerator.MoveNext()) 
@@ -536,7 +536,7 @@ namespace Selvilio.SmartTags
 						switch (string.IsInterned(xmlReader.Name.ToLower()))
 						{							
 							case "profile":
-								string profilepath = xmlReader.ReadElementString();
+								string profilepath = xmlReader.ReadString();
 								// A leading backslash is removed because Path.Combine would treat
 								// a rooted second part as absolute and drop the config directory.
 								if (profilepath.StartsWith("\\"))
@@ -544,7 +544,7 @@ namespace Selvilio.SmartTags
 								m_strProfilePath = Path.Combine(strPathToConfigFile ,profilepath);
 							break;
 							case "dataset":
-								string datasetpath = xmlReader.ReadElementString();
+								string datasetpath = xmlReader.ReadString();
 								if (datasetpath.StartsWith("\\"))
 									datasetpath = datasetpath.Remove(0,1);
 								m_strDatasetPath = Path.Combine(strPathToConfigFile ,datasetpath);
@@ -575,7 +575,7 @@ namespace Selvilio.SmartTags
 	/// file while the file will be deleted</summary>
 	class GarbageCollector
 	{
-		Hashtable m_hasGarbageCollector = new Hashtable();
+		Hashtable m_hasGarbageCollector = Hashtable.Synchronized(new Hashtable());
 		bool blnRunning = false;
 		System.Threading.Timer m_oTimer;
 		public GarbageCollector()
@@ -601,7 +601,7 @@ namespace Selvilio.SmartTags
 		}
 		public IDictionaryEnumerator GetEnumerator()
 		{
-			return m_hasGarbageCollector.GetEnumerator();
+			return ((Hashtable)m_hasGarbageCollector.Clone()).GetEnumerator();
 		}
 
 		public void Execute(Object state)
@@ -621,7 +621,7 @@ namespace Selvilio.SmartTags
 				{
 					try
 					{
-						IDictionaryEnumerator enumerator = m_hasGarbageCollector.GetEnumerator();
+						IDictionaryEnumerator enumerator = ((Hashtable)m_hasGarbageCollector.Clone()).GetEnumerator();
 						enumerator.Reset();
 						while (enumerator.MoveNext()) 
 						{
