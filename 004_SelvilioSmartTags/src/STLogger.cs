@@ -59,6 +59,7 @@ namespace Selvilio.SmartTags
             if (m_EventLogListener != null)
             {
                 Trace.Listeners.Remove(m_EventLogListener);
+                m_EventLogListener.Close();
             }                                
         }
 
