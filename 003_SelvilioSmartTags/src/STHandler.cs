@@ -124,7 +124,7 @@ namespace Selvilio.SmartTags
 			try
 			{
 				string csGUID, csLastUpdateTime, csLastUpdateInterval;
-				string csUpdateNotifyPrefix, csUpdateNotifySuffix, csUpdateNotifyFileName;
+				string csRecType, csDSName, csPattern;
 
 				// try to read the DataHash.bin file which keeps the internal serialized WordsHash data structure
 				bool bDataHashFileExists = m_WordsHash.ReadFromBinaryFile(Config.LocalApplicationDataPath + @"\DataHash.bin");
@@ -147,8 +147,8 @@ namespace Selvilio.SmartTags
 					for (int j = 0; j < iRecCnt; j++)
 					{
 						// get recognizer data
-						if (!Profile.GetRecognizer(i, j, out csUpdateNotifyPrefix, out csUpdateNotifySuffix, 
-							out csLastUpdateTime, out csLastUpdateInterval, out csUpdateNotifyFileName)) 
+						if (!Profile.GetRecognizer(i, j, out csRecType, out csDSName, 
+							out csLastUpdateTime, out csLastUpdateInterval, out csPattern)) 
 						{
 							// One unreadable recognizer aborts the whole load: sets loaded earlier
 							// in this loop stay in memory, but DataHash.bin is not rewritten and
@@ -158,12 +158,12 @@ namespace Selvilio.SmartTags
 						}
 
 						// load data set
-						if (csUpdateNotifyPrefix.ToLower().Equals("dataset"))
+						if (csRecType.ToLower().Equals("dataset"))
 						{
-							// The suffix names the dataset: it is the type name looked up in
+							// DSNAME names the dataset: it is the type name looked up in
 							// WordsHash, the name sent to the web service and the key of the
 							// stored GUID, so it is required.
-							if (csUpdateNotifySuffix == null) 
+							if (csDSName == null) 
 							{
 								m_bValid = false; 
 								return;
@@ -195,11 +195,11 @@ namespace Selvilio.SmartTags
 								if (dtLastUpdateTime.AddMinutes(iLastUpdateInterval).CompareTo(DateTime.Now) <= 0) bUpdateDataset = true;
 							}
 
-							// reload dataset if it is missing in the loaded data (these settings are defined with <NamespaceName> and <UpdateNotifySuffix> entries)
+							// reload dataset if it is missing in the loaded data (these settings are defined with the NAMESPACE and DSNAME attributes)
 							if (bDataHashFileExists && !bUpdateDataset)
 							{
 								// datased already exists, so check history for existance (reload dataset again if it is not already loaded)
-								if (m_WordsHash.GetTypeNumber(csUpdateNotifySuffix) == 0  ||
+								if (m_WordsHash.GetTypeNumber(csDSName) == 0  ||
 									m_WordsHash.GetNamespaceNumber(csNamespaceName) == 0) bUpdateDataset = true;
 							}
 
@@ -211,7 +211,7 @@ namespace Selvilio.SmartTags
 								ws.Credentials = CredentialCache.DefaultCredentials;
 								
 								// check if updated data set exists
-								csGUID = ws.GetDataSetName(csUpdateNotifySuffix);
+								csGUID = ws.GetDataSetName(csDSName);
 								// A null name from the service leaves any data already loaded for
 								// this set untouched and records nothing.
 								if (csGUID != null)
@@ -219,7 +219,7 @@ namespace Selvilio.SmartTags
 									// if csGUID differs with the one saved in binary exists
 									// then construct DataSet again
 									// compare GUIDs (last update)
-									if (!(Config.GetStoredDataSetGUID(csUpdateNotifySuffix).Equals(csGUID)))
+									if (!(Config.GetStoredDataSetGUID(csDSName).Equals(csGUID)))
 									{
 										// The flag is raised before the read because RemoveDataset
 										// below changes the hash whether or not the read succeeds,
@@ -230,12 +230,12 @@ namespace Selvilio.SmartTags
 
 										// if it already exists, first remove it
 										// (theoretically remove method won't throw exception - it's safe)
-										m_WordsHash.RemoveDataset(csUpdateNotifySuffix, csNamespaceName);    
+										m_WordsHash.RemoveDataset(csDSName, csNamespaceName);    
 
 										// read new data set
 										// DataSetName is the same in this case; ReadDataSet will reuse the one that already exists
 										// provided that removeDataSet sqeuence is executed before
-										if (m_DSReader.ReadDataSet(csUpdateNotifySuffix, csNamespaceName)) 
+										if (m_DSReader.ReadDataSet(csDSName, csNamespaceName)) 
 										{
 											// dataset was loaded successfully
 
@@ -245,7 +245,7 @@ namespace Selvilio.SmartTags
 											// after a successful read, so a failed read keeps the
 											// old GUID and the set is fetched again on the next
 											// load.
-											Config.UpdateStoredDataSetGUID(csUpdateNotifySuffix, csGUID);
+											Config.UpdateStoredDataSetGUID(csDSName, csGUID);
 										}
 									}
 								}
@@ -254,15 +254,15 @@ namespace Selvilio.SmartTags
 						}
 
 						// load terms
-						if (csUpdateNotifyPrefix.ToLower().Equals("regexp"))
+						if (csRecType.ToLower().Equals("regexp"))
 						{
-							// For regexp recognizers the UpdateNotifyFileName setting holds the
+							// For regexp recognizers the PATTERN attribute holds the
 							// pattern, or the keyword EMAIL or URL, passed to AddRegExpRecognizer;
 							// the compiled expressions live only in TermsRecognizer and are
 							// rebuilt on every load.
-							if ((csUpdateNotifyFileName != null) && (csUpdateNotifyFileName.Length != 0))
+							if ((csPattern != null) && (csPattern.Length != 0))
 							{
-								m_TermsRecognizer.AddRegExpRecognizer(csUpdateNotifyFileName, csNamespaceName);
+								m_TermsRecognizer.AddRegExpRecognizer(csPattern, csNamespaceName);
 							}
 						}
 					}
