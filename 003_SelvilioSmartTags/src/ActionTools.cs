@@ -141,7 +141,7 @@ namespace Selvilio.SmartTags
 
         public static string LocalWSDLFileFullPath
         {
-            // Path of the cached WSDL copy in the data folder; CacheWDSLFileLocal downloads it and
+            // Path of the cached WSDL copy in the data folder; CacheWSDLFileLocal downloads it and
             // GetWebServicesURL reads it.
             get { return m_sLocalApplicationDataPath + "\\" + WSDLFILE; }
         }
@@ -260,7 +260,7 @@ namespace Selvilio.SmartTags
         /// creates LASTUPDATE if needed, stamps it and saves the config. Returns true only when
         /// some download succeeded.
         /// </summary>
-        static private bool CacheWDSLFileLocal(ref XmlDocument xmlDocumentConfig)
+        static private bool CacheWSDLFileLocal(ref XmlDocument xmlDocumentConfig)
         {
             bool bUpdatedWSDL = false;
 
@@ -340,7 +340,7 @@ namespace Selvilio.SmartTags
              catch
              {
                 //Second time to try to use the service after downloading the WSDL file again
-                if (CacheWDSLFileLocal(ref xmlDocumentConfig))
+                if (CacheWSDLFileLocal(ref xmlDocumentConfig))
                 {
                     try
                     {
@@ -403,7 +403,7 @@ namespace Selvilio.SmartTags
                 DataLogItem dl = (DataLogItem)DataCache[i];
                 try
                 {
-                    if (dl.Key[0] == Convert.ToChar("#") && dl.Key[dl.Key.Length - 1] == Convert.ToChar("#"))
+                    if (dl.Key[0] == '#' && dl.Key[dl.Key.Length - 1] == '#')
                     {
                         DataCache.RemoveAt(i);
                         continue;
@@ -453,7 +453,7 @@ namespace Selvilio.SmartTags
                 // The configuration file sits next to the add-in assembly; AssemblyDirectory
                 // yields '/' separators, and a backslash joins the file name.
                 string sPathConfig = AssemblyDirectory + "\\" + WSDFILE;
-                string sFolderData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData).ToString();
+                string sFolderData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 string sSTAttain = "STAttain";
 
                 //Load XML Configuration files
@@ -494,35 +494,35 @@ namespace Selvilio.SmartTags
                 {
 
                     int iTraceMode;
-                    string sTraceFIle = null;
+                    string sTraceFile = null;
                     // A MODE value that is not a number falls back to 0; values outside 0 to 4
                     // leave the logger as it was.
                     try { iTraceMode = System.Convert.ToInt32(xmlDocumentConfig.SelectSingleNode("/CONFIG/WEBSERVICESDEFINITION/TRACE/@MODE").Value); }
                     catch { iTraceMode = 0; }
 
                     if (xmlDocumentConfig.SelectSingleNode("/CONFIG/WEBSERVICESDEFINITION/TRACE/@NAME") != null)
-                        sTraceFIle = xmlDocumentConfig.SelectSingleNode("/CONFIG/WEBSERVICESDEFINITION/TRACE/@NAME").Value;
+                        sTraceFile = xmlDocumentConfig.SelectSingleNode("/CONFIG/WEBSERVICESDEFINITION/TRACE/@NAME").Value;
                     else
-                        sTraceFIle = null;
+                        sTraceFile = null;
                     
                     if (iTraceMode <= 4 && iTraceMode >= 0)
                     {
                         switch ((LoggerMode)iTraceMode)
                         {
                             case LoggerMode.None:
-                                STLogger.SetLoggerMode(LoggerMode.None, sTraceFIle);
+                                STLogger.SetLoggerMode(LoggerMode.None, sTraceFile);
                                 break;
                             case LoggerMode.DebugWindow:
-                                STLogger.SetLoggerMode(LoggerMode.DebugWindow, sTraceFIle);
+                                STLogger.SetLoggerMode(LoggerMode.DebugWindow, sTraceFile);
                                 break;
                             case LoggerMode.LogFile:
                                 // Only the file mode places the trace file inside the data folder;
                                 // the other modes receive the NAME value as given, which is null
                                 // when the attribute is absent.
-                                STLogger.SetLoggerMode(LoggerMode.LogFile, m_sLocalApplicationDataPath + "\\" + sTraceFIle);
+                                STLogger.SetLoggerMode(LoggerMode.LogFile, m_sLocalApplicationDataPath + "\\" + sTraceFile);
                                 break;
                             case LoggerMode.EventLog:
-                                STLogger.SetLoggerMode(LoggerMode.EventLog, sTraceFIle);
+                                STLogger.SetLoggerMode(LoggerMode.EventLog, sTraceFile);
                                 break;
                             default:
                                 break;
@@ -653,7 +653,7 @@ namespace Selvilio.SmartTags
                 }
                 // Even when no refresh is due, a missing WSDL copy forces one; if the download
                 // fails, the constructor stops with IsValid false.
-                if (bEndpointsUpdate && !CacheWDSLFileLocal(ref xmlDocumentConfig))
+                if (bEndpointsUpdate && !CacheWSDLFileLocal(ref xmlDocumentConfig))
                 {
                     return;
                 }
@@ -736,7 +736,7 @@ namespace Selvilio.SmartTags
                 if (objWS != null)
                 {
                     //If the profile is not downloaded and does not exist then download it
-                    int iDataRegCacheIndexToUsed = -1;
+                    int iDataRegCacheIndexToUse = -1;
                     // Finds the entry named "PROFILE", whose Key is the GUID of the last saved
                     // profile. The entry stays in the cache; a successful download below gives it
                     // the new GUID, or adds it when there was none.
@@ -745,20 +745,20 @@ namespace Selvilio.SmartTags
                         DataLogItem dl = (DataLogItem)DataCache[i];
                         if (dl.Name == "PROFILE")
                         {
-                            iDataRegCacheIndexToUsed = i;
+                            iDataRegCacheIndexToUse = i;
                             break;
                         }
                     }
                     DataLogItem DataRegCache;
                     string sGUID_aux;
-                    if (iDataRegCacheIndexToUsed == -1)
+                    if (iDataRegCacheIndexToUse == -1)
                     {
                         DataRegCache = new DataLogItem();
                         sGUID_aux = "";
                     }
                     else
                     {
-                        DataRegCache = (DataLogItem)DataCache[iDataRegCacheIndexToUsed];
+                        DataRegCache = (DataLogItem)DataCache[iDataRegCacheIndexToUse];
                         sGUID_aux = DataRegCache.Key;
                     }
 
@@ -780,7 +780,7 @@ namespace Selvilio.SmartTags
                                 // entry keeps its old GUID.
                                 DataRegCache.Key = xmlProfile.SelectSingleNode("/PROFILE/@GUID").Value;
                                 DataRegCache.Name = "PROFILE";
-                                if (iDataRegCacheIndexToUsed == -1) DataCache.Add(DataRegCache);
+                                if (iDataRegCacheIndexToUse == -1) DataCache.Add(DataRegCache);
                                 xmlProfile.Save(m_sProfileFullPath);
 
                                 //Update LastUpdated config value
