@@ -132,7 +132,7 @@ namespace Selvilio.SmartTags
             //Control of Invoke Action parameters
             if (Action == null) { STLogger.LogMessage(STHandler.GetResourceString("Error002")); return; }
             if (Action.Length == 0) { STLogger.LogMessage(STHandler.GetResourceString("Error003")); return; }
-            if (Assembly == null) { STLogger.LogMessage(STHandler.GetResourceString("Error004")); return; ; }
+            if (Assembly == null) { STLogger.LogMessage(STHandler.GetResourceString("Error004")); return; }
             if (Assembly.Length == 0) { STLogger.LogMessage(STHandler.GetResourceString("Error005")); return; }
 
             //Don't execute the action if the invocation is from an application as Microsoft Word(TM) or Internet Explorer (TM) where the action should not be invoked
@@ -143,9 +143,9 @@ namespace Selvilio.SmartTags
             if (NotInExcel != null && NotInExcel.ToLower().Equals("true") && ApplicationName.IndexOf("Excel.Application.") != -1) return;
 
             //Looking for duplicates
-            string s = Profile.GetAssemblyLocationByInvoke(Assembly);            
+            string sLocation = Profile.GetAssemblyLocationByInvoke(Assembly);            
             // An assembly name the profile cannot resolve to a location ends the call silently.
-            if (s == null || s.Length == 0) return;
+            if (sLocation == null || sLocation.Length == 0) return;
 
             int i;
             string sXMLDuplicates = null;
@@ -213,7 +213,7 @@ namespace Selvilio.SmartTags
             //Invoke
             try
             {
-                System.Reflection.Assembly myAssembly = System.Reflection.Assembly.LoadFrom(s);
+                System.Reflection.Assembly myAssembly = System.Reflection.Assembly.LoadFrom(sLocation);
                 System.Type[] Types = myAssembly.GetTypes();
                 foreach (System.Type sType in Types)
                 {
@@ -227,8 +227,7 @@ namespace Selvilio.SmartTags
                         // Every type that passes the test and implements ISTAttain is created and
                         // invoked, not only the first; other types of the namespace, such as
                         // helpers, are skipped. Any exception ends the loop in the catch below.
-                        object oAction = System.Activator.CreateInstance(sType);
-                        ISTAttain Attain = oAction as ISTAttain;
+                        ISTAttain Attain = (ISTAttain)System.Activator.CreateInstance(sType);
                         string sVerbOuter = Profile.GetVerbOuterXML(VerbID);
                         // Passes the verb's full profile XML plus the local WSDL path and web
                         // service URL from Config; Target and Properties go by reference so the

@@ -123,13 +123,13 @@ namespace Selvilio.SmartTags {
             try{
                 // Item returns null for an index outside the list, so an out-of-range index gives
                 // null without an exception.
-                XmlNode currNode = ((XmlNode)(m_TypeNodeList.Item(iIndex)));
+                XmlNode currNode = m_TypeNodeList.Item(iIndex);
                 if (currNode == null)
                     return null;
 
                 // A TYPE without a NAMESPACE attribute throws here, and the exception is logged,
                 // giving null.
-                return (currNode as XmlNode).Attributes["NAMESPACE"].Value;
+                return currNode.Attributes["NAMESPACE"].Value;
             }
             catch(Exception e) {
                 STLogger.LogMessage(STHandler.GetResourceString("Error032") + e.ToString());
@@ -146,11 +146,11 @@ namespace Selvilio.SmartTags {
             string sRes = null;
 
             try{
-                XmlNode currNode = ((XmlNode)(m_TypeNodeList.Item(iIndex)));
+                XmlNode currNode = m_TypeNodeList.Item(iIndex);
                 if (currNode == null)
                     return null;
 
-                return (currNode as XmlNode).Attributes["MENUTITLECAPTION"].Value;
+                return currNode.Attributes["MENUTITLECAPTION"].Value;
             }
             catch(Exception e) {
                 STLogger.LogMessage(STHandler.GetResourceString("Error033") + e.ToString());
@@ -236,7 +236,7 @@ namespace Selvilio.SmartTags {
                 // The verb is chosen by position among this type's VERBIDs. An out-of-range index
                 // or a non-numeric IDNUMBER ends in the catch and returns 0, the same value a verb
                 // numbered 0 would return.
-                XmlNode currNode = ((XmlNode)(xmlList.Item(iVerbIndex)));
+                XmlNode currNode = xmlList.Item(iVerbIndex);
                 iRes = Convert.ToInt32(currNode.Attributes["IDNUMBER"].Value);
             }
             catch(Exception e) {
@@ -284,28 +284,28 @@ namespace Selvilio.SmartTags {
                 return false;
 
             try{
-                // If no verb has this IDNUMBER, verNode is null and the first attribute read
+                // If no verb has this IDNUMBER, verbNode is null and the first attribute read
                 // throws. The method then returns false.
-                XmlNode verNode = m_xmlProfile.SelectSingleNode("/PROFILE/TYPES/TYPE/ACTIONS/VERBID[@IDNUMBER='" + 
+                XmlNode verbNode = m_xmlProfile.SelectSingleNode("/PROFILE/TYPES/TYPE/ACTIONS/VERBID[@IDNUMBER='" + 
                                                                     iVerbID.ToString() + "']");
 
-                XmlAttribute att = verNode.Attributes["INVOKE"];
+                XmlAttribute att = verbNode.Attributes["INVOKE"];
                 if (att != null)
                     sInvoke = att.Value;
                 
-                att = verNode.Attributes["INVOKEVALUE"];
+                att = verbNode.Attributes["INVOKEVALUE"];
                 if (att != null)
                     sInvokeValue = att.Value;
 
-                att = verNode.Attributes["EXCLUDEIE"];
+                att = verbNode.Attributes["EXCLUDEIE"];
                 if (att != null)
                     sExcludeIE = att.Value;
                 
-                att = verNode.Attributes["EXCLUDEWORD"];
+                att = verbNode.Attributes["EXCLUDEWORD"];
                 if (att != null)
                     sExcludeWord = att.Value;
 
-                att = verNode.Attributes["EXCLUDEEXCEL"];
+                att = verbNode.Attributes["EXCLUDEEXCEL"];
                 if (att != null)
                     sExcludeExcel = att.Value;
 
@@ -393,11 +393,6 @@ namespace Selvilio.SmartTags {
 
                 if (!bIsDSRecognizer) // only Data Set recognizers are updated from WebService
                     return false;
-
-                att = node.Attributes["DSNAME"];
-                if (att != null) {
-                    string sDSName = att.Value;
-                }
 
                 // SetNamedItem replaces an existing LASTUPDATE instead of adding a second one. The
                 // value is local time formatted as year, month and day, a space, then hours and

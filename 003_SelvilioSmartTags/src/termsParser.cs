@@ -56,10 +56,10 @@ namespace Selvilio.SmartTags
 			#endregion
 
 			// checks the string and assigns local propery values
-			public TempEntryDetailsEntry(string sWord, int iWordPsition)
+			public TempEntryDetailsEntry(string sWord, int iWordPosition)
 			{
 				Word = sWord;
-				WordPosition = iWordPsition;
+				WordPosition = iWordPosition;
 			}
 		}
 
