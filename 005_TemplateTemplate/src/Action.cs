@@ -152,7 +152,7 @@ namespace Template.Template
                                 wkbs = xla.Workbooks;
                                 // Workbooks.Add with a template path creates a new workbook based
                                 // on that template.
-                                wkb = (Excel.Workbook)wkbs.Add(sFile);
+                                wkb = wkbs.Add(sFile);
 
                                 try
                                 {
@@ -211,7 +211,7 @@ namespace Template.Template
 
                                 // Arguments are ReadOnly false, Untitled true and WithWindow true,
                                 // so the template opens as an untitled copy in a window.
-                                ptx = (Presentation)(ptxs.Open(sFile, Microsoft.Office.Core.MsoTriState.msoFalse, Microsoft.Office.Core.MsoTriState.msoTrue, Microsoft.Office.Core.MsoTriState.msoTrue));
+                                ptx = ptxs.Open(sFile, Microsoft.Office.Core.MsoTriState.msoFalse, Microsoft.Office.Core.MsoTriState.msoTrue, Microsoft.Office.Core.MsoTriState.msoTrue);
 
                                 try
                                 {

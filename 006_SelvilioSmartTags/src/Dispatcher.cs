@@ -66,7 +66,7 @@ namespace Selvilio.SmartTags
 				enumerator.Reset();
 				while (enumerator.MoveNext()) 
 				{
-					if (enumerator.Value.ToString() == e.FullPath.ToString())
+					if (enumerator.Value.ToString() == e.FullPath)
 					{
 						m_hasDataSetTable.Remove(enumerator.Key);
 						break;
@@ -234,7 +234,7 @@ namespace Selvilio.SmartTags
 			}
 			catch
 			{
-				strFile = strFile = "";
+				strFile = "";
 			}
 
 			// Returns null when the dataset is unknown and "" when the lookup throws.
@@ -292,9 +292,6 @@ namespace Selvilio.SmartTags
 		public XmlDataDocument GetCacheStatus()
 		{
 			MemoryStream memStrm = new MemoryStream();
-			StreamWriter strmWrt = new StreamWriter(memStrm);
-			// Writes straight to the memory stream; the StreamWriter above is never used for
-			// output.
 			XmlTextWriter xmlWriter = new XmlTextWriter(memStrm, Encoding.ASCII);
 					
 			xmlWriter.WriteStartDocument(true);
@@ -330,7 +327,7 @@ namespace Selvilio.SmartTags
 				xmlWriter.WriteString(prof.Guid);
 				xmlWriter.WriteEndAttribute();
 				xmlWriter.WriteStartAttribute("FileName","");
-				xmlWriter.WriteString((string)prof.FileName);
+				xmlWriter.WriteString(prof.FileName);
 				xmlWriter.WriteEndAttribute();	
 				xmlWriter.WriteEndElement();
 			}		
@@ -492,7 +489,7 @@ namespace Selvilio.SmartTags
 			{
 				// Profile names are upper-cased, so keys are case-insensitive and "default" maps
 				// to the DEFAULT key.
-				string strTmp = profile.GetAttribute("NAME").ToString().ToUpper();
+				string strTmp = profile.GetAttribute("NAME").ToUpper();
 				if (strTmp != "")
 					return strTmp;			
 			}
@@ -629,15 +626,13 @@ namespace Selvilio.SmartTags
 							// A file already gone counts as done and leaves the queue.
 							if(!File.Exists(strPath))
 							{
-								string strKey = enumerator.Key.ToString();
-								htChild.Add(strKey,"");
+								htChild.Add(strPath,"");
 							}
 							else
 							{
 								try
 								{
-									string strPath2 = (string) enumerator.Key;
-									File.Delete(strPath2);
+									File.Delete(strPath);
 									htChild.Add(enumerator.Key,"");
 								}
 								catch(Exception err)

@@ -57,7 +57,7 @@ namespace WSConfigCA
 			{
 				XmlDocument doc = new XmlDocument();
 				doc.Load(filename);
-				XmlNode endpoints = doc.SelectSingleNode("/" + "CONFIG" + "/" + "WEBSERVICESDEFINITION" + "/" + "WSDLENDPOINTS");
+				XmlNode endpoints = doc.SelectSingleNode("/CONFIG/WEBSERVICESDEFINITION/WSDLENDPOINTS");
 				if(endpoints == null)
 					return;
 
@@ -118,7 +118,7 @@ namespace WSConfigCA
 				}
 				if(csProfileFrequency != null && csProfileFrequency.Length > 0 && nProfileFrequency > 0)
 				{
-					XmlNode profile = doc.SelectSingleNode("/" + "CONFIG" + "/" + "WEBSERVICESDEFINITION" + "/" + "PROFILE");
+					XmlNode profile = doc.SelectSingleNode("/CONFIG/WEBSERVICESDEFINITION/PROFILE");
 					if(profile != null)
 					{
 						XmlAttribute newProfileAttrib = doc.CreateAttribute("UPDATEFREQUENCY");
@@ -133,7 +133,6 @@ namespace WSConfigCA
 				// Errors are only traced, so a missing or malformed file never fails the committed
 				// installation.
 				System.Diagnostics.Trace.WriteLine("Error while loading/modifying the XmlDocument. " + e.ToString());
-				e.ToString();
 			}
 		}
 

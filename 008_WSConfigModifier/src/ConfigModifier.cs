@@ -159,11 +159,11 @@ namespace WSConfigModifier {
 										+ "\\IISreset.exe /restart");
 				objBatchFile.Close();
 				
-				Process objRegSvrRegisterProcess = Process.Start(sBatchFileName);
+				Process objBatchProcess = Process.Start(sBatchFileName);
 
 				// Waiting here keeps the batch file and script in place until the batch has
 				// finished with them.
-				objRegSvrRegisterProcess.WaitForExit();
+				objBatchProcess.WaitForExit();
 				File.Delete(sBatchFileName);
 				File.Delete(sAdsUtilPath);						
 			}
