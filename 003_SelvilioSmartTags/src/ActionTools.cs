@@ -171,13 +171,13 @@ namespace Selvilio.SmartTags
                 {
                     using (XmlTextReader xmlTextReader = new XmlTextReader(LocalWSDLFileFullPath))
                     {
-                    xmlTextReader.WhitespaceHandling = WhitespaceHandling.None;
-                    while (xmlTextReader.Name != "soap:address")
-                    {
-                        if (!xmlTextReader.Read()) return "";
-                    }
-                    m_sWebServicesURL = xmlTextReader.GetAttribute("location");
-                    return m_sWebServicesURL;
+                        xmlTextReader.WhitespaceHandling = WhitespaceHandling.None;
+                        while (xmlTextReader.Name != "soap:address")
+                        {
+                            if (!xmlTextReader.Read()) return "";
+                        }
+                        m_sWebServicesURL = xmlTextReader.GetAttribute("location");
+                        return m_sWebServicesURL;
                     }
                 }
                 catch (Exception Exc)
